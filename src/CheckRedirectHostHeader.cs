@@ -116,12 +116,12 @@ namespace Solrario.ResponseFilter
                     log.AppendLine("Host Not In WhiteList: '" + host + "'");
                     AppendHeaders(log, app);
 
+                    _Log.WriteEntry(log.ToString(), EventLogEntryType.Error);
+
                     app.Context.Response.ClearHeaders();
                     app.Context.Response.ClearContent();
                     app.Context.Response.StatusCode = 400;
                     app.Context.Response.End();
-
-                    _Log.WriteEntry(log.ToString(), EventLogEntryType.Error);
                 }
                 else
                 {
