@@ -37,21 +37,27 @@ namespace Solrario.ResponseFilter.Tests
             _Site = Process.Start(start)!;
 
             var deadline = DateTime.UtcNow.AddMinutes(3);
-            while (true)
+            while (!Answers())
             {
-                Assert.False(_Site.HasExited, "site/run exited before the site answered");
-                Assert.True(DateTime.UtcNow < deadline, "the site did not answer in time");
-                try
+                if (_Site.HasExited || DateTime.UtcNow > deadline)
                 {
-                    if (Client.GetAsync(Url("/index.html")).Result.StatusCode != HttpStatusCode.BadGateway)
-                    {
-                        return;
-                    }
-                }
-                catch (AggregateException e) when (e.InnerException is HttpRequestException)
-                {
+                    // xunit does not dispose a fixture whose constructor throws.
+                    Dispose();
+                    throw new InvalidOperationException("site/run did not answer on port " + Port);
                 }
                 Thread.Sleep(500);
+            }
+        }
+
+        private bool Answers()
+        {
+            try
+            {
+                return Client.GetAsync(Url("/index.html")).Result.StatusCode != HttpStatusCode.BadGateway;
+            }
+            catch (AggregateException e) when (e.InnerException is HttpRequestException)
+            {
+                return false;
             }
         }
 
