@@ -85,8 +85,8 @@ namespace Solrario.ResponseFilter
                 };
 
             // Header case varies by client, so the host is lowercased to match the lowercase
-            // entries.
-            host = host.ToLowerInvariant();
+            // entries; a port after it is not part of the name.
+            host = System.Text.RegularExpressions.Regex.Replace(host.ToLowerInvariant(), ":[0-9]*$", "");
 
             return _DomainWhitelist.Any(d => checkWithWhiteList(host, d));
         }

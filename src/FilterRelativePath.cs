@@ -34,7 +34,8 @@ namespace Solrario.ResponseFilter
                 string oldUrl = application.Context.Response.RedirectLocation;
                 string xForwardedHost = application.Context.Request.Headers["X-Forwarded-Host"];
 
-                if (xForwardedHost != null)
+                // An absolute Location already names its host and is left as it is.
+                if (xForwardedHost != null && !Uri.IsWellFormedUriString(oldUrl, UriKind.Absolute))
                 {
                     message.AppendLine("X-Forwarded-Host Found, Processing Redirect Path");
                     message.AppendLine("\tOriginal Url:" + oldUrl);

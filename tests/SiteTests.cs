@@ -125,7 +125,7 @@ namespace Solrario.ResponseFilter.Tests
         }
 
         [Fact]
-        public void RelativeRedirectIsMadeAbsoluteOnTheForwardedHostOnly()
+        public void OnlyARelativeRedirectIsMadeAbsoluteOnTheForwardedHost()
         {
             var forwarded = _Site.Get("/redirect.ashx", "appnode-au1.example", ("X-Forwarded-Host", "portal.intl.insurer.example"));
             var direct = _Site.Get("/redirect.ashx", "appnode-au1.example");
@@ -134,6 +134,9 @@ namespace Solrario.ResponseFilter.Tests
             Assert.Equal("http://portal.intl.insurer.example/index.html", forwarded.Headers.Location!.OriginalString);
             Assert.Contains("EntryType: 4", _Site.Entry("X-Forwarded-Host Found, Processing Redirect Path"));
             Assert.Equal("/index.html", direct.Headers.Location!.OriginalString);
+
+            var absolute = _Site.Get("/redirect.ashx?absolute=1", "appnode-au1.example", ("X-Forwarded-Host", "portal.intl.insurer.example"));
+            Assert.Equal("http://appnode-au2.example/index.html", absolute.Headers.Location!.OriginalString);
         }
 
         [Fact]
