@@ -1,7 +1,7 @@
 <%@ WebHandler Language="C#" Class="RedirectHandler" %>
 using System.Web;
 
-// Sends a relative redirect, the response that FilterRelativePath rewrites; with ?absolute, an absolute one.
+// Sends a relative redirect, the response that FilterRelativePath rewrites; with ?absolute=1, an absolute one.
 public class RedirectHandler : IHttpHandler
 {
     public bool IsReusable { get { return true; } }
