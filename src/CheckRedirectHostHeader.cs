@@ -19,7 +19,7 @@ namespace Solrario.ResponseFilter
         {
             _Log = new EventLog("Log");
             _Log.Source = "Solrario Filter";
-            context.BeginRequest += new EventHandler(Context_BeginRequest);
+            context.BeginRequest += Context_BeginRequest;
         }
 
         private void AppendHeaders(System.Text.StringBuilder log, HttpApplication app)
