@@ -123,10 +123,6 @@ namespace Solrario.ResponseFilter
                     app.Context.Response.StatusCode = 400;
                     app.Context.Response.End();
                 }
-                else
-                {
-
-                }
             }
         }
 
