@@ -94,8 +94,6 @@ namespace Solrario.ResponseFilter
         private void Context_BeginRequest(object sender, EventArgs e)
         {
             var app = (HttpApplication)sender;
-            var log = new System.Text.StringBuilder();
-            log.AppendLine("Begin Request");
             var host = app.Context.Request.Headers["Host"];
             // The forwarded host is checked before Host; if it fails, the request is already ended
             // and the Host check is skipped.
@@ -112,7 +110,7 @@ namespace Solrario.ResponseFilter
             {
                 if (!IsInWhiteList(host))
                 {
-                    log = new System.Text.StringBuilder();
+                    var log = new System.Text.StringBuilder();
                     log.AppendLine("Host Not In WhiteList: '" + host + "'");
                     AppendHeaders(log, app);
 
