@@ -42,8 +42,7 @@ namespace Solrario.ResponseFilter
                     message.AppendLine("\tX-Forwarded-Host:" + xForwardedHost);
 
                     xForwardedHost = application.Context.Request.Url.Scheme + "://" + xForwardedHost;
-                    string newURLString = xForwardedHost + oldUrl;
-                    application.Context.Response.RedirectLocation = newURLString;
+                    application.Context.Response.RedirectLocation = xForwardedHost + oldUrl;
                     application.Context.Response.ClearContent();
                     _Log.WriteEntry(message.ToString());
                 }
